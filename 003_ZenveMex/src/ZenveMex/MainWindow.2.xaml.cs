@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZenveMex;
+
+public partial class MainWindow : Window
+{
+}
