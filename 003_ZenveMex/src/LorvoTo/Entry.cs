@@ -14,8 +14,8 @@ namespace LorvoTo
             // WPF Application is created.
             if (!instance.IsPrimary) { instance.NotifyExisting(background, fromApp); return; }
             Application app = new();
-            MainWindow window = new(background: background || fromApp,
-                expiredLaunch: ExpiredSetupLaunch.Parse(args));
+            MainWindow window = new(startBackend: true, startHidden: background || fromApp,
+                expiredSetup: ExpiredSetupLaunch.Parse(args));
             if (fromApp) window.RevealConnection(true);
             // The callback may arrive off the UI thread, so the reveal is marshalled onto the
             // dispatcher.
