@@ -146,7 +146,7 @@ internal sealed class WorkspaceSyncClient : IDisposable
             // Malformed or unmatched messages are ignored silently.
             var node = JsonNode.Parse(text)?.AsObject();
             if (node is null) return;
-            var evt = node["event"]?.GetValue<string>();
+            var evt = node["t"]?.GetValue<string>();
             // A change notice from the peer carries no data; it only schedules a pass.
             if (evt == "fs_changed")
             {
@@ -181,7 +181,7 @@ internal sealed class WorkspaceSyncClient : IDisposable
             // tool_failed, and the message defaults to the code.
             if (response["ok"]?.GetValue<bool>() != true)
             {
-                var code = response["code"]?.GetValue<string>() ?? "tool_failed";
+                var code = response["error"]?.GetValue<string>() ?? "tool_failed";
                 var msg = response["message"]?.GetValue<string>() ?? code;
                 throw new SyncRpcException(code, msg);
             }
@@ -553,7 +553,7 @@ internal sealed class WorkspaceSyncClient : IDisposable
             {
                 while (true)
                 {
-                    var res = await SendRequestAsync(new { action = "download_chunk", path = r.Path, offset, maxBytes = ChunkBytes });
+                    var res = await SendRequestAsync(new { action = "download_chunk", path = r.Path, offset, length = ChunkBytes });
                     var b64 = res["dataBase64"]?.GetValue<string>() ?? "";
                     var data = b64.Length > 0 ? Convert.FromBase64String(b64) : Array.Empty<byte>();
                     if (data.Length > 0)
@@ -704,5 +704,92 @@ internal sealed class WorkspaceSyncClient : IDisposable
             if (_pending.TryRemove(kv.Key, out var tcs)) tcs.TrySetCanceled();
         try { _syncGate.Dispose(); } catch { }
         try { _cts.Dispose(); } catch { }
+    }
+}
+
+/// <summary>
+/// The start: shares a folder to one peer on this machine, or mirrors a shared folder into a
+/// local one, until standard input closes or Ctrl+C.
+/// </summary>
+internal static class Program
+{
+    private const string Usage =
+        "usage: NorreBex serve <folder> <port> [--read-only] [--allow-delete] [--git] [--name NAME]\n" +
+        "       NorreBex mirror <folder> <state-file> <port> [--read-only] [--allow-delete] [--git] [--actor NAME]";
+
+    private static async Task<int> Main(string[] args)
+    {
+        var mode = args.Length > 0 ? args[0] : "";
+        var portAt = mode switch { "serve" => 2, "mirror" => 3, _ => 0 };
+        if (portAt == 0 || args.Length <= portAt || !int.TryParse(args[portAt], out var port) || port is < 1 or > 65535)
+            return Fail(null);
+        bool readOnly = false, allowDelete = false, syncGit = false;
+        var name = "";
+        for (var i = portAt + 1; i < args.Length; i++)
+        {
+            switch (args[i])
+            {
+                case "--read-only": readOnly = true; break;
+                case "--allow-delete": allowDelete = true; break;
+                case "--git": syncGit = true; break;
+                case "--name" when mode == "serve" && i + 1 < args.Length:
+                case "--actor" when mode == "mirror" && i + 1 < args.Length:
+                    name = args[++i]; break;
+                default: return Fail(null);
+            }
+        }
+
+        var stop = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
+        new Thread(() => { while (Console.In.ReadLine() is not null) { } stop.TrySetResult(); }) { IsBackground = true }.Start();
+        try
+        {
+            if (mode == "serve")
+            {
+                using var server = new WorkspaceFileServer(args[1], readOnly, allowDelete, name, syncGit);
+                server.OnRpcMutation += (path, action) => Print(new { path, action });
+                using var cancel = new CancellationTokenSource();
+                var accept = RTCDataChannel.AcceptAsync(port, cancel.Token);
+                if (await Task.WhenAny(accept, stop.Task) != accept) { cancel.Cancel(); return 0; }
+                var channel = await accept;
+                Share(server, channel);
+                await stop.Task;
+                channel.close();
+            }
+            else
+            {
+                var channel = await RTCDataChannel.ConnectAsync(port);
+                using (var client = new WorkspaceSyncClient(args[1], args[2], readOnly, allowDelete, syncGit, name, Print))
+                {
+                    client.AttachAndStart(channel);
+                    await stop.Task;
+                }
+                channel.close();
+            }
+            return 0;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or System.Net.Sockets.SocketException)
+        {
+            return Fail(ex.Message);
+        }
+    }
+
+    /// <summary>Answers each of the peer's requests and passes the folder's change notices on to it.</summary>
+    internal static void Share(WorkspaceFileServer server, RTCDataChannel channel)
+    {
+        channel.onmessage += (dc, _, data) => dc.send(server.HandleMessage(Encoding.UTF8.GetString(data)));
+        server.OnFsChanged += notice =>
+        {
+            if (channel.readyState == RTCDataChannelState.open) channel.send(notice);
+        };
+    }
+
+    private static void Print(object value) => Console.WriteLine(JsonSerializer.Serialize(value));
+
+    private static int Fail(string? message)
+    {
+        if (message is not null) Console.Error.WriteLine(message);
+        Console.Error.WriteLine(Usage);
+        return 2;
     }
 }

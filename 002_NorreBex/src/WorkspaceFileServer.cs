@@ -205,7 +205,7 @@ internal sealed class WorkspaceFileServer : IDisposable
             var node = JsonNode.Parse(rawJson)?.AsObject();
             if (node is null) return Error(null, "invalid_tool", "Invalid JSON message.");
             id = node["id"]?.GetValue<string>();
-            var op = node["op"]?.GetValue<string>() ?? "";
+            var op = node["action"]?.GetValue<string>() ?? "";
             return op switch
             {
                 "hello" => Ok(id, new
@@ -699,7 +699,7 @@ internal sealed class WorkspaceFileServer : IDisposable
                     // manifest time bounded.
                     if (size <= 8 * 1024 * 1024)
                         sha = Sha256File(fi.FullName);
-                    files.Add(new { path = rel, size, mtime, sha256 = sha });
+                    files.Add(new { path = rel, bytes = size, modifiedAt = mtime, sha256 = sha });
                 }
             }
         }

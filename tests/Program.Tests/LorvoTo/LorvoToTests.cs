@@ -1,8 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
-using LorvoTo;
 
-namespace Program.Tests.LorvoTo;
+namespace LorvoTo.Tests;
 
 public class BackendRecoveryTests
 {
