@@ -96,18 +96,7 @@ internal sealed class DesktopOwnership : IDisposable
                 JsonObject saved;
                 try { saved = JsonNode.Parse(stream)!.AsObject(); }
                 catch { throw new GuardFault("desktop_owner_unconfirmed"); }
-                string[] names = [
-                    "version", "interactiveSession", "controllerId", "contextDigest",
-                    "state", "keeperPid", "keeperCreated"
-                ];
-                if (saved.Count != names.Length || names.Any(key => !saved.ContainsKey(key)) ||
-                    saved["version"]?.GetValue<int>() != 1 ||
-                    saved["interactiveSession"]?.GetValue<string>() != session ||
-                    saved["state"]?.GetValue<string>() != "quiescent" ||
-                    !Guid.TryParseExact(saved["controllerId"]?.GetValue<string>(), "D", out _) ||
-                    !Regex.IsMatch(saved["contextDigest"]?.GetValue<string>() ?? "", "^[a-f0-9]{64}$") ||
-                    saved["keeperPid"]?.GetValue<int>() is not > 0 ||
-                    !Regex.IsMatch(saved["keeperCreated"]?.GetValue<string>() ?? "", "^[0-9]{1,20}$"))
+                if (Unconfirmed(saved, session))
                     throw new GuardFault("desktop_owner_unconfirmed");
             }
             // The stream now belongs to the result; on any failure below, the catch disposes it
@@ -122,6 +111,26 @@ internal sealed class DesktopOwnership : IDisposable
             // handle and owner is null.
             stream?.Dispose(); owner?.Dispose(); ancestry.Dispose(); throw;
         }
+    }
+
+    /// <summary>
+    /// A record is confirmed only when its last holder left it quiescent with exactly these seven
+    /// well-formed fields for this session.
+    /// </summary>
+    internal static bool Unconfirmed(JsonObject saved, string session)
+    {
+        string[] names = [
+            "version", "interactiveSession", "controllerId", "contextDigest",
+            "state", "keeperPid", "keeperCreated"
+        ];
+        return saved.Count != names.Length || names.Any(key => !saved.ContainsKey(key)) ||
+            saved["version"]?.GetValue<int>() != 1 ||
+            saved["interactiveSession"]?.GetValue<string>() != session ||
+            saved["state"]?.GetValue<string>() != "quiescent" ||
+            !Guid.TryParseExact(saved["controllerId"]?.GetValue<string>(), "D", out _) ||
+            !Regex.IsMatch(saved["contextDigest"]?.GetValue<string>() ?? "", "^[a-f0-9]{64}$") ||
+            saved["keeperPid"]?.GetValue<int>() is not > 0 ||
+            !Regex.IsMatch(saved["keeperCreated"]?.GetValue<string>() ?? "", "^[0-9]{1,20}$");
     }
 
     private void Write(string state)
