@@ -577,7 +577,7 @@ public partial class MainWindow : Window
                 _pcInstance = instance;
                 var host = new LorvoTo.NativeConnectionHost(
                     DeviceRoot, signed.Owner, SignedInPcAccount, SamePcAccount, ApprovePc, CheckIdlePc);
-                var window = new LorvoTo.MainWindow(true, host: host, showSettings: ShowPcSettings, hideSettings: HidePcSettings);
+                var window = new LorvoTo.MainWindow(true, bringToFront: ShowPcSettings, returnToAgent: HidePcSettings, nativeHost: host);
                 _pcWindow = window;
                 window.ConnectionStateChanged += (state, message) => UpdatePcTitleBarStatus(state, message);
                 instance.Listen(revealRequested => Dispatcher.BeginInvoke(() => OpenNativePc(revealRequested)));

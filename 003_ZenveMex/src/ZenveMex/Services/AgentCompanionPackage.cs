@@ -63,6 +63,37 @@ public static class AgentCompanionPackage
         Path.GetFullPath(Environment.ExpandEnvironmentVariables(
             @"%LOCALAPPDATA%\RBDagent\app\RBDagentCompanion.exe"));
 
+    /// <summary>
+    /// The companion installed at the public location lacks the worker set this build requires.
+    /// </summary>
+    public static bool NeedsUpdate() =>
+        !WorkersMatch(Path.GetDirectoryName(PublicInstallPath())!);
+
+    /// <summary>
+    /// Ends the outdated companion running from path in this Windows session, so this app's own
+    /// connection can take its place: it is asked to close first, and its process tree is ended
+    /// when it has not gone within 10 seconds.
+    /// </summary>
+    public static void Replace(string path)
+    {
+        using var current = System.Diagnostics.Process.GetCurrentProcess();
+        foreach (var process in System.Diagnostics.Process.GetProcessesByName("RBDagentCompanion"))
+        using (process)
+        {
+            try
+            {
+                if (process.SessionId != current.SessionId ||
+                    !string.Equals(process.MainModule?.FileName, path, StringComparison.OrdinalIgnoreCase)) continue;
+                process.CloseMainWindow();
+                if (process.WaitForExit(TimeSpan.FromSeconds(10))) continue;
+                process.Kill(entireProcessTree: true);
+                process.WaitForExit(TimeSpan.FromSeconds(10));
+            }
+            catch (System.ComponentModel.Win32Exception) { }
+            catch (InvalidOperationException) { }
+        }
+    }
+
     // Optional per-computer companion location for support and testing. The
     // trusted package, its SHA-256 receipt, and public update flow remain the
     // default; this file is read only from the current Windows profile and
