@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
@@ -20,6 +21,10 @@ public partial class MainWindow : Window
     private readonly CancellationTokenSource _companionCts = new();
     private readonly AuthService _auth;
     private readonly AppTray _tray;
+    private readonly AgentCompanionSetup _companionSetup;
+    private readonly AgentQuestionAlerts _questionAlerts = new();
+    private readonly BrowserSessionReset _browserReset = new(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenveMex", "browser-sign-out.pending"));
     private string? _token, _profile, _loginChallenge;
     private bool _closing, _exitRequested, _inTray;
     private bool _pcEnvHooksInstalled, _agentWebHasNavigation, _agentWebNavFailed, _checkingSavedPc, _openingPc;
@@ -48,15 +53,21 @@ public partial class MainWindow : Window
         _config = LauncherConfig.Load();
         _auth = new AuthService(_config.AuthServerUrl);
         _tray = new AppTray(ShowFromTray, () => HideToTray(false), Quit);
+        _companionSetup = AgentCompanionSetup.For(_config, text => Dispatcher.BeginInvoke(() => AgentStatus.Text = text), _companionCts.Token);
         AgentWebView.CoreWebView2InitializationCompleted += (_, e) =>
         {
             if (!e.IsSuccess) return;
             var core = AgentWebView.CoreWebView2;
             core.WebResourceResponseReceived += ObserveAgentWebIdentity;
             core.ProcessFailed += OnAgentWebProcessFailed;
+            core.WebMessageReceived += OnAgentWebMessage;
             core.NavigationCompleted += (_, done) => _agentWebNavFailed = !done.IsSuccess;
         };
-        Loaded += async (_, _) => await ShowInitialDeskAsync();
+        Loaded += async (_, _) =>
+        {
+            _ = _companionSetup.PrepareAtStartup();
+            await ShowInitialDeskAsync();
+        };
         Closing += OnClosing;
         UpdatePcTitleBarStatus(null);
         StartSavedPcRecovery();
@@ -135,15 +146,18 @@ public partial class MainWindow : Window
         if (PcSettingsPanel.Visibility != Visibility.Visible) AgentWebView.Visibility = Visibility.Visible;
         if (_closing || _agentWebHasNavigation) return;
         _agentWebHasNavigation = true;
-        AgentStatus.Text = "Opening your RBDhub desktop…";
+        AgentStatus.Text = BootText();
         try
         {
             _agentWebInitialization ??= InitializeAgentWebAsync();
             await _agentWebInitialization;
             if (_closing) return;
             _agentWebNavFailed = false;
-            AgentWebView.CoreWebView2.Navigate(CodeHome());
-            AgentStatus.Text = "";
+            var core = AgentWebView.CoreWebView2;
+            // A pending sign-out clears the desk's cookies before any page of it loads.
+            _browserReset.TryApply(core.CookieManager.DeleteAllCookies);
+            core.Navigate(CodeHome());
+            AgentStatus.Text = TelbetecSayings.Pick(TelbetecSayings.Ready);
         }
         catch (Exception)
         {
@@ -151,6 +165,14 @@ public partial class MainWindow : Window
             _agentWebHasNavigation = false;
             AgentStatus.Text = "RBDapp could not open your desk. Check that Microsoft Edge WebView2 Runtime is installed, then reopen RBDapp.";
         }
+    }
+
+    /// <summary>The opening text: the update receipt's state, with a boot or update saying.</summary>
+    private static string BootText()
+    {
+        var progress = new AppUpdateReceipt(AppUpdateReceipt.PublicPath).Read() ?? new AppUpdateProgress("current", null, 0);
+        var sayings = progress.Phase is "downloading" or "applying" ? TelbetecSayings.Updating : TelbetecSayings.Boot;
+        return progress.Description + " · " + TelbetecSayings.Pick(sayings);
     }
 
     private async Task InitializeAgentWebAsync()
@@ -247,5 +269,87 @@ public partial class MainWindow : Window
         await core.ExecuteScriptAsync("void fetch('/" + surface + "/api/v2/agent-next/questions',{credentials:'same-origin',cache:'no-store',headers:{'X-RBDapp-Setup-Probe':'" + probe + "'}}).catch(()=>{})");
         var value = await owner;
         return new SetupOwnerReading(stillCurrent() ? value : null);
+    }
+
+    private async void MenuConnectComputerButton_Click(object sender, RoutedEventArgs e)
+    {
+        AppMenu.IsOpen = false;
+        if (_pcWindow is not null)
+        {
+            await OpenNativePc(true);
+            return;
+        }
+        var currentSession = _retryComputerSetup ?? (() => !_closing && HasDesk(AgentWebView.CoreWebView2));
+        var (opened, message) = await _companionSetup.WaitForOpen(_companionSetup.RequestOpen(currentSession));
+        if (_closing) return;
+        AgentStatus.Text = message;
+        if (_setupAttempt != Guid.Empty)
+            ShowSetupProgress(_setupAttempt, new SetupProgress(opened ? "opened" : "preparing", message, true, !opened));
+    }
+
+    /// <summary>The desk's messages: companion requests, and notices of new questions.</summary>
+    private async void OnAgentWebMessage(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        var core = AgentWebView.CoreWebView2;
+        if (_closing || core is null) return;
+        string json;
+        try { json = e.TryGetWebMessageAsString(); }
+        catch (ArgumentException) { json = e.WebMessageAsJson; }
+        if (AgentCompanionBridge.Parse(_config, e.Source, core.Source, json, _closing) is { } request)
+        {
+            await AnswerCompanionRequest(core, request.Identity, request.Action);
+            return;
+        }
+        NoticeQuestion(e.Source, core.Source, json);
+    }
+
+    /// <summary>Runs the companion request off the UI thread and answers the page with its result.</summary>
+    private async Task AnswerCompanionRequest(CoreWebView2 core, string id, string action)
+    {
+        var (ok, message) = await Task.Run(() =>
+        {
+            try
+            {
+                return action switch
+                {
+                    "open" => AgentCompanionLauncher.OpenControls(_config),
+                    "ensure" => (true, AgentCompanionLauncher.EnsureRunning(_config, showPausedControls: false)),
+                    _ => (AgentCompanionLauncher.IsReady(_config), _companionSetup.Status),
+                };
+            }
+            catch (InvalidOperationException exception) { return (false, exception.Message); }
+        });
+        if (_closing || core != AgentWebView.CoreWebView2) return;
+        AgentStatus.Text = message;
+        core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "rbdagent.companion", id, action, ok, message }));
+    }
+
+    /// <summary>A new question for the signed-in profile becomes a tray notice; each step is logged.</summary>
+    private void NoticeQuestion(string source, string? current, string json)
+    {
+        if (AgentQuestionAlerts.DiagnosticId(json) is not { } question) return;
+        var diagnostics = AgentNotificationDiagnostics.Local;
+        diagnostics.Record("received", question);
+        var name = _webIdentity.Current(DateTimeOffset.UtcNow);
+        if (name is null)
+        {
+            diagnostics.Record("session_unavailable", question);
+            return;
+        }
+        if (AgentQuestionAlerts.Parse(_config, source, current, json, name) is not { } notice)
+        {
+            diagnostics.Record("rejected", question);
+            return;
+        }
+        if (!_questionAlerts.IsNew(notice, _webIdentity.Generation)) return;
+        diagnostics.Record("requested", question);
+        try
+        {
+            _tray.ShowNotice("RBDagent has a question", "Open RBDapp to answer it.",
+                clicked: () => { diagnostics.Record("clicked", question); ShowFromTray(); },
+                closed: () => diagnostics.Record("closed", question));
+            diagnostics.Record("shown", question);
+        }
+        catch (Exception) { diagnostics.Record("failed", question); }
     }
 }

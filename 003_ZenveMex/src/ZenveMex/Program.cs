@@ -14,8 +14,11 @@ static class Program
         // The system-changes helper run skips Velopack startup hooks and goes straight to the app.
         if (!args.Contains("--telbetec-system-changes", StringComparer.Ordinal))
         {
+            // An applied update leaves the window a receipt that this version is now current.
+            var receipt = new Services.AppUpdateReceipt(Services.AppUpdateReceipt.PublicPath);
             VelopackApp.Build()
                 .SetAutoApplyOnStartup(false)
+                .OnAfterUpdateFastCallback(version => receipt.Write(new("current", version.ToString(), 100)))
                 .Run();
         }
         var app = new App();

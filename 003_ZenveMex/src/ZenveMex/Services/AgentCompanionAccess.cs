@@ -37,6 +37,18 @@ public sealed class AgentCompanionSetup
         Status = "Choose Connect this computer to prepare computer access.";
     }
 
+    /// <summary>
+    /// The setup the app runs: the companion launcher, and the public package installed behind it.
+    /// </summary>
+    public static AgentCompanionSetup For(LauncherConfig config, Action<string> report, CancellationToken stopping) => new(
+        () => AgentCompanionLauncher.IsReady(config),
+        () => AgentCompanionPackage.IsPublicLocation(config) && AgentCompanionPackage.AllowedPackage(config.AgentCompanionPackageUrl),
+        token => Task.Run(() => AgentCompanionPackage.EnsurePresentAsync(config, token), token),
+        () => AgentCompanionLauncher.OpenControls(config),
+        () => AgentCompanionLauncher.EnsureRunning(config, showPausedControls: false),
+        report,
+        stopping);
+
     internal Task<(bool opened, string message)> WaitForOpen((bool opened, string message) reply)
     {
         // Only a failed open waits on preparation still running; if nothing is pending or the
