@@ -44,8 +44,8 @@ public partial class MainWindow : Window
     /// <summary>The connection bundle this app ships, the one TelbetecCodeBundle verifies.</summary>
     private static string DeviceRoot => Path.Combine(AppContext.BaseDirectory, "TelbetecCode.Device");
 
-    /// <summary>The window is up and the sign-in form does not cover where This PC shows its approval.</summary>
-    private bool CanShowPairingApproval => IsLoaded && LoginPanel.Visibility != Visibility.Visible;
+    /// <summary>The sign-in form does not cover where This PC shows its approval.</summary>
+    private bool CanShowPairingApproval => !_closing && LoginPanel.Visibility != Visibility.Visible;
 
     public MainWindow()
     {
@@ -63,7 +63,8 @@ public partial class MainWindow : Window
             core.WebMessageReceived += OnAgentWebMessage;
             core.NavigationCompleted += (_, done) => _agentWebNavFailed = !done.IsSuccess;
         };
-        Loaded += async (_, _) =>
+        // Raised once the window exists, whether it is shown or starts in the tray.
+        SourceInitialized += async (_, _) =>
         {
             _ = _companionSetup.PrepareAtStartup();
             await ShowInitialDeskAsync();
@@ -81,7 +82,6 @@ public partial class MainWindow : Window
         WindowState = WindowState.Minimized;
         Show();
         Hide();
-        _ = ShowInitialDeskAsync();
     }
 
     internal void AllowExit() => _exitRequested = true;
