@@ -210,7 +210,7 @@ public class AgentCompanionPackageTests : TemporaryFolder
 	}
 
 	[Fact]
-	public void A_companion_that_is_not_running_keeps_the_configured_package()
+	public void A_companion_outside_the_public_location_keeps_its_config_without_asking_what_runs()
 	{
 		var config = LauncherConfig.Load(localOverride: Path.Combine(Folder, "none.json"));
 		var asked = new List<string>();
