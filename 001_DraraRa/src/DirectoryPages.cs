@@ -13,7 +13,6 @@ namespace DraraRa;
 internal sealed class DirectoryPages(int? pageSize, bool typed) : IDisposable
 {
     private const int DefaultPageSize = 100, MaxScopeLength = 4096;
-    private const string Uuid = "^[a-f0-9]{8}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{12}$";
     private readonly Dictionary<string, Listing> open = new(StringComparer.Ordinal);
 
     private sealed class Listing(string scope, string actionId, string path, Program.PathGuard guard, IEnumerator<FileSystemInfo> entries) : IDisposable
@@ -26,7 +25,7 @@ internal sealed class DirectoryPages(int? pageSize, bool typed) : IDisposable
     internal object Read(JsonObject args, JsonObject pagingScope, string pagingActionId, CancellationToken cancellation)
     {
         string scope = ScopeKey(pagingScope);
-        if (!Regex.IsMatch(pagingActionId, Uuid)) throw new GuardFault("paging_shape_invalid");
+        if (!Regex.IsMatch(pagingActionId, Recovery.Uuid)) throw new GuardFault("paging_shape_invalid");
         string? cursor = args["cursor"]?.GetValue<string>();
         Listing? listing = null;
         if (cursor is not null)

@@ -11,12 +11,10 @@ namespace DraraRa;
 /// </summary>
 internal static class ReadStopOwner
 {
-    private const string Uuid = "^[a-f0-9]{8}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{12}$", Sha = "^[a-f0-9]{64}$";
-
     internal static object Verify(JsonObject args)
     {
-        string session = Text(args, "interactiveSession", Sha), controller = Text(args, "controllerId", Uuid),
-            context = Text(args, "contextDigest", Sha);
+        string session = Text(args, "interactiveSession", Recovery.Sha), controller = Text(args, "controllerId", Recovery.Uuid),
+            context = Text(args, "contextDigest", Recovery.Sha);
         if (args.Count != 3) throw new GuardFault("read_stop_owner_invalid");
         string root = Program.DesktopAuthorityRoot();
         var marker = ReadRecord(Path.Combine(root, session + ".known"), 1024);

@@ -10,7 +10,7 @@ namespace DraraRa;
 internal static class Recovery {
  internal const int MaxOriginal=262_144,MaxCapsule=524_288,MaxRecords=512;internal const long MaxTotal=64L*1024*1024;
  private static readonly string[] ExecutionKeys={"version","installationId","ownerId","deviceId","workspaceId","taskId","taskLeaseId","executorEpoch","interactiveSession","serverGrantVersion","localRevision","consentDigest","actionId","payloadDigest","deadlineAt","reservationId","originalPath","resolvedPath","argsDigest","dispatchBeforeTick","deadlineTick"};
- private const string Uuid="^[a-f0-9]{8}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{12}$",Sha="^[a-f0-9]{64}$";
+ internal const string Uuid="^[a-f0-9]{8}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{12}$",Sha="^[a-f0-9]{64}$";
  private static readonly JsonSerializerOptions Json=new(){PropertyNamingPolicy=JsonNamingPolicy.CamelCase};
  private static LocalSession current;
  internal static string Root()=>Path.Combine(Native.LocalAppData(),"RBDagentCompanion","Recovery");

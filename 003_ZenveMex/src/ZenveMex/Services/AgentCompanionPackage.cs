@@ -615,6 +615,14 @@ public static class AgentCompanionPackage
         finally { InstallLock.Release(); }
     }
 
+    /// <summary>
+    /// The stage name is keyed by the lowercase package digest, so digests that differ only in
+    /// case share one stage.
+    /// </summary>
+    internal static string PreparedStage(LauncherConfig config) => Path.Combine(
+        Path.GetDirectoryName(Path.GetDirectoryName(PublicInstallPath())!)!,
+        "app.prepared-" + config.AgentCompanionPackageSha256.ToLowerInvariant());
+
     private static async Task<string> PreparePackageAsync(
         LauncherConfig config, CancellationToken token, Action<long, long>? progress)
     {
@@ -625,11 +633,7 @@ public static class AgentCompanionPackage
         if ((File.GetAttributes(companionsRoot) & FileAttributes.ReparsePoint) != 0)
             throw new IOException("Unexpected computer package location.");
 
-        // The stage name is keyed by the lowercase package digest, so digests that differ only in
-        // case share one stage.
-        string stage = Path.Combine(
-            companionsRoot,
-            "app.prepared-" + config.AgentCompanionPackageSha256.ToLowerInvariant());
+        string stage = PreparedStage(config);
         // A stage is reused only when it still passes both the executable/configuration check and
         // the receipt/worker check. Otherwise a fresh download replaces it.
         if (Directory.Exists(stage) &&

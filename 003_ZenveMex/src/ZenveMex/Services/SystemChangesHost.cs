@@ -15,9 +15,7 @@ internal static class SystemChangesHost
         try
         {
             var config = LauncherConfig.Load();
-            var prepared = Path.Combine(
-                Path.GetDirectoryName(Path.GetDirectoryName(AgentCompanionPackage.PublicInstallPath())!)!,
-                "app.prepared-" + config.AgentCompanionPackageSha256.ToLowerInvariant());
+            var prepared = AgentCompanionPackage.PreparedStage(config);
             // Only the stage of the configured package may be applied, never another folder.
             if (!string.Equals(Path.GetFullPath(folder), prepared, StringComparison.OrdinalIgnoreCase) ||
                 !Directory.Exists(prepared)) return 1;
