@@ -274,17 +274,27 @@ public partial class MainWindow : Window
     private async void MenuConnectComputerButton_Click(object sender, RoutedEventArgs e)
     {
         AppMenu.IsOpen = false;
+        await ConnectComputerAsync();
+    }
+
+    /// <summary>
+    /// Connect this computer: the embedded This PC when there is one, otherwise the companion's
+    /// controls, which setup holds back while an install runs.
+    /// </summary>
+    private async Task<(bool opened, string message)> ConnectComputerAsync()
+    {
         if (_pcWindow is not null)
         {
             await OpenNativePc(true);
-            return;
+            return (_pcWindow is not null, AgentStatus.Text);
         }
         var currentSession = _retryComputerSetup ?? (() => !_closing && HasDesk(AgentWebView.CoreWebView2));
         var (opened, message) = await _companionSetup.WaitForOpen(_companionSetup.RequestOpen(currentSession));
-        if (_closing) return;
+        if (_closing) return (opened, message);
         AgentStatus.Text = message;
         if (_setupAttempt != Guid.Empty)
             ShowSetupProgress(_setupAttempt, new SetupProgress(opened ? "opened" : "preparing", message, true, !opened));
+        return (opened, message);
     }
 
     /// <summary>The desk's messages: companion requests, and notices of new questions.</summary>
@@ -303,22 +313,21 @@ public partial class MainWindow : Window
         NoticeQuestion(e.Source, core.Source, json);
     }
 
-    /// <summary>Runs the companion request off the UI thread and answers the page with its result.</summary>
+    /// <summary>
+    /// Opens the way Connect this computer does; runs other companion requests off the UI thread.
+    /// Answers the page with the result, or with the repair message when the request fails.
+    /// </summary>
     private async Task AnswerCompanionRequest(CoreWebView2 core, string id, string action)
     {
-        var (ok, message) = await Task.Run(() =>
+        bool ok;
+        string message;
+        try
         {
-            try
-            {
-                return action switch
-                {
-                    "open" => AgentCompanionLauncher.OpenControls(_config),
-                    "ensure" => (true, AgentCompanionLauncher.EnsureRunning(_config, showPausedControls: false)),
-                    _ => (AgentCompanionLauncher.IsReady(_config), _companionSetup.Status),
-                };
-            }
-            catch (InvalidOperationException exception) { return (false, exception.Message); }
-        });
+            (ok, message) = action == "open" ? await ConnectComputerAsync() : await Task.Run(() => action == "ensure"
+                ? (true, AgentCompanionLauncher.EnsureRunning(_config, showPausedControls: false))
+                : (AgentCompanionLauncher.IsReady(_config), _companionSetup.Status));
+        }
+        catch (Exception) { (ok, message) = (false, AgentCompanionSetup.Repair); }
         if (_closing || core != AgentWebView.CoreWebView2) return;
         AgentStatus.Text = message;
         core.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "rbdagent.companion", id, action, ok, message }));

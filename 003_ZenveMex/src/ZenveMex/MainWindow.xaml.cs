@@ -274,22 +274,13 @@ public partial class MainWindow : Window
         {
             var setup = await ReadSetupOwnerAsync(core!, StillCurrent, _companionCts.Token);
             var name = _webIdentity.Current(DateTimeOffset.UtcNow);
-            if (StillCurrent() && setup.Owner is { } owner && name is not null && ValidPcOwner(owner))
+            if (StillCurrent() && setup.Owner is { } owner && name is not null && AgentWebIdentity.ValidPcOwner(owner))
                 return new LorvoTo.SignedInConnection(owner, name, session);
         }
         catch (OperationCanceledException) { }
         catch (System.Runtime.InteropServices.COMException) { }
         return null;
     }
-
-    /// <summary>
-    /// Owner ids are exactly 69 characters: the "telbetec1_" prefix plus hex. The hex check starts
-    /// at index 5, so characters 5–9 of the prefix are scanned too, and any non-hex character there
-    /// makes the value fail.
-    /// </summary>
-    private static bool ValidPcOwner(string value) => value.Length is 69 &&
-        value.StartsWith("telbetec1_", StringComparison.Ordinal) &&
-        value.AsSpan(5).IndexOfAnyExcept("0123456789abcdef") < 0;
 
     /// <summary>
     /// A connection stays usable only while its session number, owner, current web owner and desk

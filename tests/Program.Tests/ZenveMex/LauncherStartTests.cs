@@ -306,4 +306,14 @@ public class AgentWebIdentityTests
 		Assert.True(AgentWebIdentity.IsIdentityResponse(Desk, Questions, "GET"));
 		Assert.False(AgentWebIdentity.IsIdentityResponse(Desk, Questions, "POST"));
 	}
+
+	[Fact]
+	public void Only_a_well_formed_owner_opens_this_pc()
+	{
+		var hex = new string('a', 58) + "9";
+		Assert.True(AgentWebIdentity.ValidPcOwner("telbetec1_" + hex));
+		Assert.False(AgentWebIdentity.ValidPcOwner("telbetec2_" + hex));
+		Assert.False(AgentWebIdentity.ValidPcOwner("telbetec1_" + hex[..^1] + "g"));
+		Assert.False(AgentWebIdentity.ValidPcOwner("telbetec1_" + hex + "0"));
+	}
 }

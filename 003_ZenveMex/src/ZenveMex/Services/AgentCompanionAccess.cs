@@ -22,7 +22,7 @@ public sealed class AgentCompanionSetup
     private readonly Action<string> report;
     private readonly CancellationToken stopping;
     private const string Preparing = "Preparing computer access. Setup will open when the download finishes.";
-    private const string Repair = "Computer access needs repair. Check your connection and choose Connect this computer to retry.";
+    internal const string Repair = "Computer access needs repair. Check your connection and choose Connect this computer to retry.";
     private Task<(bool opened, string message)>? preparation;
     private Func<bool>? showForCurrentSession;
     public AgentCompanionSetup(Func<bool> isReady, Func<bool> canInstall, Func<CancellationToken, Task<bool>> install, Func<(bool opened, string message)> openControls, Func<string> startInBackground, Action<string> report, CancellationToken stopping)
@@ -516,6 +516,13 @@ public sealed class AgentWebIdentity
     /// </summary>
     public string? Current(DateTimeOffset now) => now >= observedAt && now - observedAt <= TimeSpan.FromSeconds(90) ? profile : null;
     public string? Owner(DateTimeOffset now) => now >= ownerAt && now - ownerAt <= TimeSpan.FromSeconds(90) && profile is not null ? owner : null;
+
+    /// <summary>
+    /// Owner ids are exactly 69 characters: the "telbetec1_" prefix plus hex.
+    /// </summary>
+    internal static bool ValidPcOwner(string value) => value.Length is 69 &&
+        value.StartsWith("telbetec1_", StringComparison.Ordinal) &&
+        value.AsSpan(10).IndexOfAnyExcept("0123456789abcdef") < 0;
 
     internal async Task<string?> WaitForOwnerAsync(long generation, string probe, DateTimeOffset after, CancellationToken token)
     {
