@@ -37,7 +37,14 @@ internal sealed class DirectoryPages(int? pageSize, bool typed) : IDisposable
         else if (open.Values.Any(item => item.Scope == scope && item.ActionId == pagingActionId))
             throw new GuardFault("paging_action_open");
         // Every page is authorized again, so a withdrawn grant ends the listing.
-        string path = Program.AuthorizedFilePath(args, false);
+        string path;
+        try { path = Program.AuthorizedFilePath(args, false); }
+        catch when (listing is not null)
+        {
+            open.Remove(cursor!);
+            listing.Dispose();
+            throw;
+        }
         if (listing is not null)
         {
             if (listing.Path != path) throw new GuardFault("paging_scope_mismatch");

@@ -195,10 +195,11 @@ internal static class Native
         try
         {
             GetTokenInformation(token, tokenUser, null, 0, out int length);
-            var buffer = new byte[length];
+            // TOKEN_USER starts with the pointer to the user's SID, which lies inside the buffer,
+            // so the buffer is pinned from before the call until the SID is read.
+            var buffer = GC.AllocateArray<byte>(length, pinned: true);
             if (length == 0 || !GetTokenInformation(token, tokenUser, buffer, length, out _))
                 throw new GuardFault("token_unavailable");
-            // TOKEN_USER starts with the pointer to the user's SID, which lies inside the buffer.
             var pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             try { return new SecurityIdentifier(Marshal.ReadIntPtr(pinned.AddrOfPinnedObject())).Value; }
             finally { pinned.Free(); }

@@ -38,18 +38,33 @@ internal static class ReadStopOwner
         return value;
     }
 
-    /// <summary>Opened for reading only, so a holder that still has the record open keeps it.</summary>
+    /// <summary>
+    /// Opened for reading only, so a holder that still has the record open keeps it. A failed
+    /// open answers as DesktopOwnership's does, and a missing record or marker is unconfirmed.
+    /// </summary>
     private static JsonObject ReadRecord(string path, int limit)
     {
-        using var ancestry = new Program.PathGuard(path, false);
-        using var handle = Native.OpenFile(path, Native.GenericRead, Native.ShareRead, Native.OpenExisting, Native.OpenReparsePoint);
-        Native.AssertFile(handle, path, false);
-        using var stream = new FileStream(handle, FileAccess.Read);
         try
         {
-            if (stream.Length < 2 || stream.Length > limit) throw new InvalidDataException();
-            return JsonNode.Parse(stream)!.AsObject();
+            using var ancestry = new Program.PathGuard(path, false);
+            using var handle = Native.OpenFile(path, Native.GenericRead, Native.ShareRead, Native.OpenExisting, Native.OpenReparsePoint);
+            Native.AssertFile(handle, path, false);
+            using var stream = new FileStream(handle, FileAccess.Read);
+            try
+            {
+                if (stream.Length < 2 || stream.Length > limit) throw new InvalidDataException();
+                return JsonNode.Parse(stream)!.AsObject();
+            }
+            catch { throw new GuardFault("desktop_owner_unconfirmed"); }
         }
-        catch { throw new GuardFault("desktop_owner_unconfirmed"); }
+        catch (GuardFault fault) when (fault.Code is "file_not_found" or "file_exists" or "file_in_use" or "file_access_denied" or "file_unavailable")
+        {
+            throw new GuardFault(fault.Code switch
+            {
+                "file_not_found" => "desktop_owner_unconfirmed",
+                "file_in_use" => "desktop_in_use",
+                _ => "desktop_authority_unavailable",
+            });
+        }
     }
 }
