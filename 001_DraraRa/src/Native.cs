@@ -200,9 +200,7 @@ internal static class Native
             var buffer = GC.AllocateArray<byte>(length, pinned: true);
             if (length == 0 || !GetTokenInformation(token, tokenUser, buffer, length, out _))
                 throw new GuardFault("token_unavailable");
-            var pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            try { return new SecurityIdentifier(Marshal.ReadIntPtr(pinned.AddrOfPinnedObject())).Value; }
-            finally { pinned.Free(); }
+            return new SecurityIdentifier(Marshal.ReadIntPtr(Marshal.UnsafeAddrOfPinnedArrayElement(buffer, 0))).Value;
         }
         finally { CloseHandle(token); }
     }

@@ -83,8 +83,7 @@ internal sealed class DesktopOwnership : IDisposable
                     // desktop_owner_unconfirmed rather than a parse error.
                     try { if (marker.Length is < 2 or > 1024) throw new Exception(); saved = JsonNode.Parse(marker)!.AsObject(); }
                     catch { throw new GuardFault("desktop_owner_unconfirmed"); }
-                    if (saved.Count != 2 || saved["version"]?.GetValue<int>() != 1 ||
-                        saved["interactiveSession"]?.GetValue<string>() != session) throw new GuardFault("desktop_owner_unconfirmed");
+                    if (MarkerUnconfirmed(saved, session)) throw new GuardFault("desktop_owner_unconfirmed");
                 }
             }
             // A pre-existing record is only accepted if its last holder left it quiescent with
@@ -112,6 +111,10 @@ internal sealed class DesktopOwnership : IDisposable
             stream?.Dispose(); owner?.Dispose(); ancestry.Dispose(); throw;
         }
     }
+
+    /// <summary>The marker pins the record to this session name.</summary>
+    internal static bool MarkerUnconfirmed(JsonObject saved, string session) =>
+        saved.Count != 2 || saved["version"]?.GetValue<int>() != 1 || saved["interactiveSession"]?.GetValue<string>() != session;
 
     /// <summary>
     /// A record is confirmed only when its last holder left it quiescent with exactly these seven

@@ -18,8 +18,7 @@ internal static class ReadStopOwner
         if (args.Count != 3) throw new GuardFault("read_stop_owner_invalid");
         string root = Program.DesktopAuthorityRoot();
         var marker = ReadRecord(Path.Combine(root, session + ".known"), 1024);
-        if (marker.Count != 2 || marker["version"]?.GetValue<int>() != 1 ||
-            marker["interactiveSession"]?.GetValue<string>() != session) throw new GuardFault("desktop_owner_unconfirmed");
+        if (DesktopOwnership.MarkerUnconfirmed(marker, session)) throw new GuardFault("desktop_owner_unconfirmed");
         var record = ReadRecord(Path.Combine(root, session + ".json"), 8192);
         if (DesktopOwnership.Unconfirmed(record, session)) throw new GuardFault("desktop_owner_unconfirmed");
         if (record["controllerId"]!.GetValue<string>() != controller || record["contextDigest"]!.GetValue<string>() != context)
