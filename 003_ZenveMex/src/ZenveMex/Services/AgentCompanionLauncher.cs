@@ -30,6 +30,24 @@ public static class AgentCompanionLauncher
         return false;
     }
 
+    /// <summary>
+    /// The companions running in this Windows session, each with the file it runs from. Processes
+    /// whose module can't be read are skipped; each is disposed once the caller moves past it.
+    /// </summary>
+    internal static IEnumerable<(Process Process, string Path)> InThisSession()
+    {
+        using var current = Process.GetCurrentProcess();
+        foreach (var process in Process.GetProcessesByName("RBDagentCompanion"))
+        using (process)
+        {
+            string? path;
+            try { path = process.SessionId == current.SessionId ? process.MainModule?.FileName : null; }
+            catch (System.ComponentModel.Win32Exception) { continue; }
+            catch (InvalidOperationException) { continue; }
+            if (path is not null) yield return (process, path);
+        }
+    }
+
     public static string Open(LauncherConfig config) => OpenControls(config).Message;
 
     public static (bool Controls, string Message) OpenControls(LauncherConfig config) => StartOrReveal(config, false, false);

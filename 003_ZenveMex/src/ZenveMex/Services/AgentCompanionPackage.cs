@@ -76,14 +76,11 @@ public static class AgentCompanionPackage
     /// </summary>
     public static void Replace(string path)
     {
-        using var current = System.Diagnostics.Process.GetCurrentProcess();
-        foreach (var process in System.Diagnostics.Process.GetProcessesByName("RBDagentCompanion"))
-        using (process)
+        foreach (var (process, running) in AgentCompanionLauncher.InThisSession())
         {
+            if (!string.Equals(running, path, StringComparison.OrdinalIgnoreCase)) continue;
             try
             {
-                if (process.SessionId != current.SessionId ||
-                    !string.Equals(process.MainModule?.FileName, path, StringComparison.OrdinalIgnoreCase)) continue;
                 process.CloseMainWindow();
                 if (process.WaitForExit(TimeSpan.FromSeconds(10))) continue;
                 process.Kill(entireProcessTree: true);

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Diagnostics;
 using ZenveMex.Settings;
 
 namespace ZenveMex.Services;
@@ -15,18 +13,13 @@ internal sealed record LegacySetupWindow(int ProcessId, nint Handle, string Exec
         string configured;
         try { configured = AgentCompanionLauncher.ResolvePath(config); }
         catch (InvalidOperationException) { configured = ""; }
-        using var current = Process.GetCurrentProcess();
-        foreach (var process in Process.GetProcessesByName("RBDagentCompanion"))
-        using (process)
+        foreach (var (process, path) in AgentCompanionLauncher.InThisSession())
         {
+            if (string.Equals(path, configured, StringComparison.OrdinalIgnoreCase)) continue;
             try
             {
-                if (process.SessionId != current.SessionId || process.MainWindowHandle == 0) continue;
-                var path = process.MainModule?.FileName;
-                if (path is null || string.Equals(path, configured, StringComparison.OrdinalIgnoreCase)) continue;
-                return new LegacySetupWindow(process.Id, process.MainWindowHandle, path);
+                if (process.MainWindowHandle != 0) return new LegacySetupWindow(process.Id, process.MainWindowHandle, path);
             }
-            catch (Win32Exception) { }
             catch (InvalidOperationException) { }
         }
         return null;
