@@ -215,7 +215,8 @@ internal static class Program
         // Inheritance is cut and inherited rules are dropped, leaving only the owner and
         // LocalSystem rules added below.
         security.SetAccessRuleProtection(true, false);
-        var owner = WindowsIdentity.GetCurrent().User!;
+        using var identity = WindowsIdentity.GetCurrent();
+        var owner = identity.User!;
         security.SetOwner(owner);
         foreach (var sid in new[] { owner, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null) })
             security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,

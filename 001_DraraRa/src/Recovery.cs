@@ -43,10 +43,10 @@ internal static class Recovery {
  /// Listed set and consent always belong to a single session.
  /// </summary>
  internal static object Begin(JsonObject args){Exact(args,"sessionId","ownerId","binding","interactiveSession","consent","denyRoots","authorityDeadlineTick");long deadline=Authority(args);if(current!=null)throw new GuardFault("recovery_session_open");string id=Text(args,"sessionId",Uuid),owner=Owner(args);var binding=args["binding"].AsObject();Exact(binding,"installationId","deviceId","serverGrantVersion","localRevision","consentDigest");Text(binding,"installationId",Uuid);Text(binding,"deviceId",Uuid);Text(binding,"consentDigest",Sha);if(binding["serverGrantVersion"].GetValue<long>()<1||binding["localRevision"].GetValue<long>()<1)throw new GuardFault("recovery_shape_invalid");var consent=args["consent"].AsObject();if(consent["files"]?["write"]?.GetValue<bool>()!=true)throw new GuardFault("recovery_write_not_approved");var deny=args["denyRoots"].AsArray();foreach(var root in deny)Program.ValidPath(root.GetValue<string>());var env=JsonSerializer.SerializeToElement(Program.EnvironmentInfo(),Json);var session=Text(args,"interactiveSession",Sha);if(!env.GetProperty("interactive").GetBoolean()||env.GetProperty("interactiveSession").GetString()!=session)throw new GuardFault("interactive_session_required");
-  // If anything fails after the session is stored, Close disposes the ownership through the
-  // session; before that point the ownership is disposed directly, so it is released exactly once
-  // either way.
-  var ownership=DesktopOwnership.Acquire(session,id,Program.Hash(JsonSerializer.SerializeToUtf8Bytes(new{owner,binding},Json)));try{ownership.Release();var open=new LocalSession(id,owner,session,binding,consent,deny,ownership);current=open;var listed=new List<object>();bool unavailable=false;
+  // The ownership stays active for the whole session. If anything fails after the session is
+  // stored, Close releases and disposes it through the session; before that point it is released
+  // and disposed directly, so it is released exactly once either way.
+  var ownership=DesktopOwnership.Acquire(session,id,Program.Hash(JsonSerializer.SerializeToUtf8Bytes(new{owner,binding},Json)));try{var open=new LocalSession(id,owner,session,binding,consent,deny,ownership);current=open;var listed=new List<object>();bool unavailable=false;
    string root=Root();
    // Takes one entry beyond the cap so that an oversized store is detected without enumerating all
    // of it. The quota lock file is not counted as a record.
@@ -63,7 +63,7 @@ internal static class Recovery {
    // The deadline is checked again after the possibly slow scan, so a late listing is discarded.
    if(Tick>=deadline)throw new GuardFault("recovery_authority_expired");
    return new{sessionId=id,ownerId=owner,installationId=binding["installationId"].GetValue<string>(),deviceId=binding["deviceId"].GetValue<string>(),capsules=listed,unavailable};}
-  catch{if(current?.Id==id)Close();else ownership.Dispose();throw;}}
+  catch{if(current?.Id==id)Close();else try{ownership.Release();}finally{ownership.Dispose();}throw;}}
  private static bool Matches(JsonObject document,LocalSession session){var execution=document["execution"].AsObject();return execution["ownerId"].GetValue<string>()==session.Owner&&execution["installationId"].GetValue<string>()==session.Binding["installationId"].GetValue<string>()&&execution["deviceId"].GetValue<string>()==session.Binding["deviceId"].GetValue<string>();}
  /// <summary>
  /// Once the FileStream owns the handle, handle is set to null, and the same is done for ancestry,
@@ -117,5 +117,5 @@ internal static class Recovery {
  /// Binding, consent and deny roots are deep-cloned so that later changes to the request JSON
  /// cannot alter the session. Disposing ReadRecord zeroes the original bytes.
  /// </summary>
- private sealed class LocalSession(string id,string owner,string interactiveSession,JsonObject binding,JsonObject consent,JsonArray deny,DesktopOwnership ownership):IDisposable{internal readonly string Id=id,Owner=owner,InteractiveSession=interactiveSession;internal readonly JsonObject Binding=binding.DeepClone().AsObject(),Consent=consent.DeepClone().AsObject();internal readonly JsonArray DenyRoots=deny.DeepClone().AsArray();internal readonly HashSet<string> Listed=new(StringComparer.Ordinal);public void Dispose()=>ownership.Dispose();}private sealed class ReadRecord(Program.PathGuard ancestry,FileStream stream,JsonObject document,byte[] original):IDisposable{internal readonly JsonObject Document=document;internal readonly byte[] Original=original;public void Dispose(){CryptographicOperations.ZeroMemory(Original);stream.Dispose();ancestry.Dispose();}}internal sealed class HeldCapsule(Program.PathGuard ancestry,FileStream stream):IDisposable{public void Dispose(){stream.Dispose();ancestry.Dispose();}}
+ private sealed class LocalSession(string id,string owner,string interactiveSession,JsonObject binding,JsonObject consent,JsonArray deny,DesktopOwnership ownership):IDisposable{internal readonly string Id=id,Owner=owner,InteractiveSession=interactiveSession;internal readonly JsonObject Binding=binding.DeepClone().AsObject(),Consent=consent.DeepClone().AsObject();internal readonly JsonArray DenyRoots=deny.DeepClone().AsArray();internal readonly HashSet<string> Listed=new(StringComparer.Ordinal);public void Dispose(){try{ownership.Release();}finally{ownership.Dispose();}}}private sealed class ReadRecord(Program.PathGuard ancestry,FileStream stream,JsonObject document,byte[] original):IDisposable{internal readonly JsonObject Document=document;internal readonly byte[] Original=original;public void Dispose(){CryptographicOperations.ZeroMemory(Original);stream.Dispose();ancestry.Dispose();}}internal sealed class HeldCapsule(Program.PathGuard ancestry,FileStream stream):IDisposable{public void Dispose(){stream.Dispose();ancestry.Dispose();}}
 }
