@@ -272,18 +272,20 @@ internal sealed class WorkspaceSyncClient : IDisposable
         return false;
     }
 
-    private Dictionary<string, FileStamp> ScanLocal()
+    private Dictionary<string, FileStamp> ScanLocal(out bool complete)
     {
         var map = new Dictionary<string, FileStamp>(StringComparer.OrdinalIgnoreCase);
         // Directories are walked breadth-first. The walk stops once 2000 files are collected, so
-        // deeper files beyond that are left out of the scan.
+        // deeper files beyond that are left out of the scan; complete is then false, as it is
+        // when a directory cannot be listed.
+        complete = true;
         var stack = new Queue<DirectoryInfo>();
         stack.Enqueue(new DirectoryInfo(_mirrorRoot));
         while (stack.Count > 0 && map.Count < MaxSyncFiles)
         {
             var d = stack.Dequeue();
             IEnumerable<FileSystemInfo> entries;
-            try { entries = d.EnumerateFileSystemInfos(); } catch { continue; }
+            try { entries = d.EnumerateFileSystemInfos(); } catch { complete = false; continue; }
             foreach (var entry in entries)
             {
                 // Reparse points are skipped so links and junctions are never followed out of the
@@ -318,11 +320,13 @@ internal sealed class WorkspaceSyncClient : IDisposable
                 }
                 else
                 {
-                    var shaV = f.Length <= 8 * 1024 * 1024 ? Sha256File(f.FullName) : null;
+                    // A file that cannot be read now is left out of this scan.
+                    string? shaV;
+                    try { shaV = f.Length <= 8 * 1024 * 1024 ? Sha256File(f.FullName) : null; } catch { continue; }
                     var linesV = f.Length <= 512 * 1024 ? CountLinesSafe(f.FullName) : 0;
                     map[rel] = new FileStamp { Sha256 = shaV, Bytes = f.Length, ModifiedAt = lw, LineCount = linesV };
                 }
-                if (map.Count >= MaxSyncFiles) break;
+                if (map.Count >= MaxSyncFiles) { complete = false; break; }
             }
         }
         return map;
@@ -359,7 +363,8 @@ internal sealed class WorkspaceSyncClient : IDisposable
                 }
             }
 
-            var local = ScanLocal();
+            var remoteComplete = manifest["truncated"]?.GetValue<bool>() != true;
+            var local = ScanLocal(out var localComplete);
             var all = new HashSet<string>(remote.Keys, StringComparer.OrdinalIgnoreCase);
             foreach (var k in local.Keys) all.Add(k);
             foreach (var k in _known.Keys) all.Add(k);
@@ -390,6 +395,9 @@ internal sealed class WorkspaceSyncClient : IDisposable
 
                 if (hasRemote && !hasLocal)
                 {
+                    // A file still on disk, or a tracked one that a cut-short scan may have missed,
+                    // was not scanned rather than deleted, so it is left for a later pass.
+                    if (File.Exists(FullMirrorPath(rel)) || (inBaseline && !localComplete)) continue;
                     // Remote copy unchanged since the baseline but missing locally means the file
                     // was deleted here. The delete is sent to the peer only when deletes are
                     // allowed. Otherwise, or if the remote delete fails, the remote copy is pulled
@@ -416,11 +424,15 @@ internal sealed class WorkspaceSyncClient : IDisposable
                 if (!hasRemote && hasLocal)
                 {
                     // Local copy unchanged since the baseline but missing remotely means the peer
-                    // deleted it, so it is removed here too. This runs even in read-only mode.
+                    // deleted it, so it is removed here too. This runs even in read-only mode. A
+                    // manifest cut short at its cap shows no delete, so the copy then stays.
                     if (inBaseline && !localChanged)
                     {
-                        DeleteLocalSafe(rel);
-                        _known.Remove(rel);
+                        if (remoteComplete)
+                        {
+                            DeleteLocalSafe(rel);
+                            _known.Remove(rel);
+                        }
                         continue;
                     }
                     // In read-only mode a new local file is left on disk but never enters the
@@ -597,6 +609,8 @@ internal sealed class WorkspaceSyncClient : IDisposable
     {
         var full = FullMirrorPath(rel);
         if (!File.Exists(full)) return null;
+        // The time is read before the bytes, so a save made after them leaves the stamp behind.
+        var modifiedAt = new DateTimeOffset(File.GetLastWriteTimeUtc(full)).ToUnixTimeMilliseconds();
         byte[] bytes;
         try { bytes = await File.ReadAllBytesAsync(full, _cts.Token); }
         catch { return null; }
@@ -615,14 +629,13 @@ internal sealed class WorkspaceSyncClient : IDisposable
                 await SendRequestAsync(new { action = "upload_chunk", uploadId, dataBase64 = b64 });
             }
             await SendRequestAsync(new { action = "upload_commit", uploadId, sha256 = sha });
-            // The stamp takes size and time from the file as it is now, after the upload.
-            var fi = new FileInfo(full);
+            // The stamp describes the bytes uploaded, with the time read before them.
             var lines = bytes.Length <= 512 * 1024 ? CountLinesBytes(bytes) : 0;
             return new FileStamp
             {
                 Sha256 = sha,
-                Bytes = fi.Length,
-                ModifiedAt = new DateTimeOffset(fi.LastWriteTimeUtc).ToUnixTimeMilliseconds(),
+                Bytes = bytes.Length,
+                ModifiedAt = modifiedAt,
                 LineCount = lines
             };
         }

@@ -454,8 +454,12 @@ internal sealed class WorkspaceFileServer : IDisposable
             throw new FileOpException("permission_denied", "Rename/delete is disabled for this session.");
         var (fromFull, fromRel) = ResolveContained(path, allowRoot: false, mustExist: true);
         var (toFull, toRel) = ResolveContained(toPath, allowRoot: false, mustExist: false);
-        // Renaming never overwrites; an existing destination of either kind is a conflict.
-        if (File.Exists(toFull) || Directory.Exists(toFull))
+        // Renaming never overwrites; an existing destination of either kind is a conflict, unless
+        // it is the source itself under another letter case.
+        var caseOnly = !string.Equals(fromFull, toFull, StringComparison.Ordinal) &&
+            string.Equals(fromFull, toFull, StringComparison.OrdinalIgnoreCase) &&
+            !Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(toFull)!).Contains(toFull, StringComparer.Ordinal);
+        if (!caseOnly && (File.Exists(toFull) || Directory.Exists(toFull)))
             throw new FileOpException("conflict", "Destination already exists.");
 
         var parent = Path.GetDirectoryName(toFull);
@@ -625,10 +629,17 @@ internal sealed class WorkspaceFileServer : IDisposable
                 throw new FileOpException("conflict", "Uploaded checksum mismatch.");
             }
 
+            // The target must still hold the hash the upload started from, so an edit made on disk
+            // meanwhile is not overwritten silently.
+            var exists = File.Exists(session.TargetPath);
+            if (exists && !string.IsNullOrEmpty(session.ExpectedSha256) &&
+                !string.Equals(Sha256File(session.TargetPath), session.ExpectedSha256, StringComparison.OrdinalIgnoreCase))
+                throw new FileOpException("file_changed", "File changed on disk since last read.");
+
             // The replace happens only after the checksum passes, so a mismatched upload never
             // touches the target file.
             File.Move(session.TempPath, session.TargetPath, overwrite: true);
-            NoteRpcMutation(session.RelativePath, "modified");
+            NoteRpcMutation(session.RelativePath, exists ? "modified" : "created");
             return Ok(id, new
             {
                 path = session.RelativePath,

@@ -171,6 +171,66 @@ public class WorkspaceSyncTests
 		Assert.Equal("mirror edit\n", File.ReadAllText(copy));
 		Assert.Equal("concurrent\n", SharedPair.Read(Path.Combine(pair.Shared, "a.txt")));
 	}
+
+	[Fact]
+	public async Task Files_a_cut_short_scan_or_manifest_leaves_out_are_not_deleted()
+	{
+		// Both folders hold 1999 files at the top and z/deep.txt below them.
+		static async Task<SharedPair> Crowded(bool allowDelete)
+		{
+			var pair = new SharedPair(allowDelete: allowDelete);
+			Directory.CreateDirectory(pair.Mirror);
+			for (var i = 0; i < 1998; i++)
+				foreach (var folder in new[] { pair.Shared, pair.Mirror })
+					File.WriteAllText(Path.Combine(folder, $"f{i}.txt"), "");
+			Directory.CreateDirectory(Path.Combine(pair.Shared, "z"));
+			File.WriteAllText(Path.Combine(pair.Shared, "z", "deep.txt"), "deep\n");
+			await pair.Connect();
+			Assert.Equal("deep\n", SharedPair.Read(Path.Combine(pair.Mirror, "z", "deep.txt")));
+			return pair;
+		}
+		// A 2000th file at the mirror's top stops its scan before z/.
+		using (var pair = await Crowded(allowDelete: true))
+		{
+			File.WriteAllText(Path.Combine(pair.Mirror, "local.txt"), "local\n");
+			await SharedPair.Until(() => pair.Events.Any(e => e.Contains("sync_change") && e.Contains("local.txt")));
+			Assert.Equal("deep\n", SharedPair.Read(Path.Combine(pair.Shared, "z", "deep.txt")));
+		}
+		// A 2000th file at the shared folder's top cuts its manifest short before z/.
+		using (var pair = await Crowded(allowDelete: false))
+		{
+			var passes = pair.Synced;
+			File.WriteAllText(Path.Combine(pair.Shared, "extra.txt"), "extra\n");
+			await SharedPair.Until(() => pair.Synced > passes && File.Exists(Path.Combine(pair.Mirror, "extra.txt")));
+			Assert.Equal("deep\n", SharedPair.Read(Path.Combine(pair.Mirror, "z", "deep.txt")));
+		}
+	}
+
+	[Fact]
+	public async Task A_file_held_open_elsewhere_does_not_stop_the_pass()
+	{
+		using var pair = new SharedPair();
+		await pair.Connect();
+		using var held = new FileStream(Path.Combine(pair.Mirror, "held.txt"), FileMode.Create, FileAccess.Write, FileShare.None);
+		File.WriteAllText(Path.Combine(pair.Mirror, "b.txt"), "local\n");
+		await SharedPair.Until(() => SharedPair.Read(Path.Combine(pair.Shared, "b.txt")) == "local\n");
+	}
+
+	[Fact]
+	public async Task A_save_made_during_its_upload_is_pushed_after_it()
+	{
+		using var pair = new SharedPair();
+		var saved = 0;
+		await pair.Connect((server, channel) => channel.onmessage += (dc, _, data) =>
+		{
+			var request = Encoding.UTF8.GetString(data);
+			if (request.Contains("\"upload_commit\"") && Interlocked.Exchange(ref saved, 1) == 0)
+				File.WriteAllText(Path.Combine(pair.Mirror, "a.txt"), "second save\n");
+			dc.send(server.HandleMessage(request));
+		});
+		File.WriteAllText(Path.Combine(pair.Mirror, "a.txt"), "first save\n");
+		await SharedPair.Until(() => SharedPair.Read(Path.Combine(pair.Shared, "a.txt")) == "second save\n");
+	}
 }
 
 public class WorkspaceFileServerTests : IDisposable
@@ -244,5 +304,12 @@ public class WorkspaceFileServerTests : IDisposable
 		var entry = Assert.Single(manifest)!;
 		Assert.Equal(5, entry["bytes"]!.GetValue<long>());
 		Assert.Equal(Sha("saved"), entry["sha256"]!.GetValue<string>());
+
+		// The file is edited on disk while an upload that expects its hash is open.
+		uploadId = Ask(server, new { id = "8", action = "upload_start", path = "a.txt", expectedSha256 = Sha("saved") })["result"]!["uploadId"]!.GetValue<string>();
+		File.WriteAllText(Path.Combine(_root, "a.txt"), "edited");
+		Ask(server, new { id = "9", action = "upload_chunk", uploadId, dataBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes("new")) });
+		Assert.Equal("file_changed", ErrorOf(server, new { id = "10", action = "upload_commit", uploadId, sha256 = Sha("new") }));
+		Assert.Equal("edited", File.ReadAllText(Path.Combine(_root, "a.txt")));
 	}
 }
