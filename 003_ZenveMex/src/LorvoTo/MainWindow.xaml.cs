@@ -240,6 +240,7 @@ public partial class MainWindow : Window
 				}
 			}
 			catch { }
+			process.Dispose();
 		};
 	}
 
@@ -877,6 +878,7 @@ public partial class MainWindow : Window
 		desktopExitReceipt?.TrySetResult(false);
 		desktopExitReceipt = null;
 		backend = null;
+		exited.Dispose();
 		backendRecovery.Exited();
 	}
 

@@ -514,6 +514,7 @@ public partial class MainWindow : Window
         if (_openingPc) return;
         _openingPc = true;
         var session = _pcSession;
+        LorvoTo.CompanionInstance? instance = null;
         try
         {
             var signed = await SignedInPcAccount();
@@ -537,7 +538,7 @@ public partial class MainWindow : Window
                     AgentStatus.Text = "RBDapp could not verify its computer connection. Check for an RBDapp update and try again.";
                     return;
                 }
-                var instance = new LorvoTo.CompanionInstance("Local\\RBDagent.Companion");
+                instance = new LorvoTo.CompanionInstance("Local\\RBDagent.Companion");
                 // A second instance means another companion is running. It is replaced only when
                 // it sits in the public location, is ready, needs an update and the user asked to
                 // see it. Otherwise this side hands off and keeps retrying.
@@ -550,6 +551,7 @@ public partial class MainWindow : Window
                         var path = AgentCompanionPackage.PublicInstallPath();
                         await Task.Run(() => AgentCompanionPackage.Replace(path));
                         instance.Dispose();
+                        instance = null;
                         instance = new LorvoTo.CompanionInstance("Local\\RBDagent.Companion");
                     }
                     if (!instance.IsPrimary)
@@ -597,7 +599,8 @@ public partial class MainWindow : Window
         catch (Exception)
         {
             // If opening fails before a window exists, the instance is released so the companion
-            // name isn't held with nothing using it.
+            // name isn't held with nothing using it, also one not stored yet.
+            if (instance != _pcInstance) instance?.Dispose();
             if (_pcWindow is null) { _pcInstance?.Dispose(); _pcInstance = null; }
             AgentStatus.Text = "RBDapp could not open this PC. Check your sign-in and choose Try again.";
         }
