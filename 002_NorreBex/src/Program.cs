@@ -609,8 +609,6 @@ internal sealed class WorkspaceSyncClient : IDisposable
     {
         var full = FullMirrorPath(rel);
         if (!File.Exists(full)) return null;
-        // The time is read before the bytes, so a save made after them leaves the stamp behind.
-        var modifiedAt = new DateTimeOffset(File.GetLastWriteTimeUtc(full)).ToUnixTimeMilliseconds();
         byte[] bytes;
         try { bytes = await File.ReadAllBytesAsync(full, _cts.Token); }
         catch { return null; }
@@ -629,13 +627,14 @@ internal sealed class WorkspaceSyncClient : IDisposable
                 await SendRequestAsync(new { action = "upload_chunk", uploadId, dataBase64 = b64 });
             }
             await SendRequestAsync(new { action = "upload_commit", uploadId, sha256 = sha });
-            // The stamp describes the bytes uploaded, with the time read before them.
+            // The stamp describes the bytes uploaded, with the time the scan read before them, so a
+            // save made after the scan leaves the stamp behind.
             var lines = bytes.Length <= 512 * 1024 ? CountLinesBytes(bytes) : 0;
             return new FileStamp
             {
                 Sha256 = sha,
                 Bytes = bytes.Length,
-                ModifiedAt = modifiedAt,
+                ModifiedAt = localStamp.ModifiedAt,
                 LineCount = lines
             };
         }

@@ -54,6 +54,19 @@ internal sealed class SharedPair : IDisposable
 		await Task.Delay(1700);
 	}
 
+	/// <summary>Connects so that the first request of this action runs before just ahead of its answer.</summary>
+	public Task ConnectBefore(string action, Action before)
+	{
+		var done = 0;
+		return Connect((server, channel) => channel.onmessage += (dc, _, data) =>
+		{
+			var request = Encoding.UTF8.GetString(data);
+			if (request.Contains($"\"{action}\"") && Interlocked.Exchange(ref done, 1) == 0)
+				before();
+			dc.send(server.HandleMessage(request));
+		});
+	}
+
 	public void Disconnect()
 	{
 		Client?.Dispose();
@@ -155,15 +168,8 @@ public class WorkspaceSyncTests
 	public async Task The_client_keeps_a_conflict_copy_when_the_server_answers_file_changed()
 	{
 		using var pair = new SharedPair();
-		var interfered = 0;
 		// Someone edits the shared file between the manifest and the upload that would replace it.
-		await pair.Connect((server, channel) => channel.onmessage += (dc, _, data) =>
-		{
-			var request = Encoding.UTF8.GetString(data);
-			if (request.Contains("\"upload_start\"") && Interlocked.Exchange(ref interfered, 1) == 0)
-				File.WriteAllText(Path.Combine(pair.Shared, "a.txt"), "concurrent\n");
-			dc.send(server.HandleMessage(request));
-		});
+		await pair.ConnectBefore("upload_start", () => File.WriteAllText(Path.Combine(pair.Shared, "a.txt"), "concurrent\n"));
 		File.WriteAllText(Path.Combine(pair.Mirror, "a.txt"), "mirror edit\n");
 
 		await SharedPair.Until(() => SharedPair.Read(Path.Combine(pair.Mirror, "a.txt")) == "concurrent\n");
@@ -220,14 +226,7 @@ public class WorkspaceSyncTests
 	public async Task A_save_made_during_its_upload_is_pushed_after_it()
 	{
 		using var pair = new SharedPair();
-		var saved = 0;
-		await pair.Connect((server, channel) => channel.onmessage += (dc, _, data) =>
-		{
-			var request = Encoding.UTF8.GetString(data);
-			if (request.Contains("\"upload_commit\"") && Interlocked.Exchange(ref saved, 1) == 0)
-				File.WriteAllText(Path.Combine(pair.Mirror, "a.txt"), "second save\n");
-			dc.send(server.HandleMessage(request));
-		});
+		await pair.ConnectBefore("upload_commit", () => File.WriteAllText(Path.Combine(pair.Mirror, "a.txt"), "second save\n"));
 		File.WriteAllText(Path.Combine(pair.Mirror, "a.txt"), "first save\n");
 		await SharedPair.Until(() => SharedPair.Read(Path.Combine(pair.Shared, "a.txt")) == "second save\n");
 	}
