@@ -32,7 +32,7 @@ internal sealed class DesktopOwnership : IDisposable
     {
         // Opens read/write with no sharing, create-new only, with FILE_FLAG_OPEN_REPARSE_POINT, so
         // a second opener fails with a sharing violation instead of reading a half-written record.
-        var handle = CreateFileW(path, 3221225472u, 0, IntPtr.Zero, 1, 2097152, IntPtr.Zero);
+        var handle = CreateFileW(path, Native.GenericRead | Native.GenericWrite, 0, IntPtr.Zero, 1, Native.OpenReparsePoint, IntPtr.Zero);
         created = !handle.IsInvalid;
         if (created) return handle;
         var error = Marshal.GetLastWin32Error(); handle.Dispose();
@@ -40,7 +40,7 @@ internal sealed class DesktopOwnership : IDisposable
         // (32, 33) means another holder still has it open.
         if (error is 80 or 183)
         {
-            handle = CreateFileW(path, 3221225472u, 0, IntPtr.Zero, 3, 2097152, IntPtr.Zero);
+            handle = CreateFileW(path, Native.GenericRead | Native.GenericWrite, 0, IntPtr.Zero, Native.OpenExisting, Native.OpenReparsePoint, IntPtr.Zero);
             if (!handle.IsInvalid) return handle;
             error = Marshal.GetLastWin32Error(); handle.Dispose();
             throw new GuardFault(error == 32 || error == 33 ? "desktop_in_use" : "desktop_authority_unavailable");
@@ -106,8 +106,8 @@ internal sealed class DesktopOwnership : IDisposable
         }
         catch
         {
-            // Before line 62 the raw handle is still owned here; after it, the stream owns the
-            // handle and owner is null.
+            // Until the stream takes the raw handle it is still owned here; after that, the stream
+            // owns the handle and owner is null.
             stream?.Dispose(); owner?.Dispose(); ancestry.Dispose(); throw;
         }
     }

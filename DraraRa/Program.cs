@@ -85,7 +85,7 @@ internal static class Program
     private static string? ReadBoundedLine()
     {
         // A request may hold at most 1048576 characters, not counting the newline.
-        const int bidirectionalOverridesComplete = 1048576;
+        const int maxRequestLength = 1048576;
         var line = new StringBuilder();
         while (true)
         {
@@ -101,7 +101,7 @@ internal static class Program
             if (value == '\n') return line.ToString();
             // The size check runs before the append, so a line of exactly the limit is still
             // accepted.
-            if (line.Length >= bidirectionalOverridesComplete) throw new GuardFault("request_too_large");
+            if (line.Length >= maxRequestLength) throw new GuardFault("request_too_large");
             line.Append((char)value);
         }
     }
@@ -359,20 +359,20 @@ internal static class Program
         bool enabled = Native.IsWindowEnabled(hwnd);
         // Flag 6 asks for the enabled popup. It is looked up only when the window itself is
         // disabled.
-        nint launched = enabled ? 0 : Native.GetWindow(hwnd, enabledPopup);
-        if (launched != 0)
+        nint popup = enabled ? 0 : Native.GetWindow(hwnd, enabledPopup);
+        if (popup != 0)
         {
             Native.GetWindowThreadProcessId(hwnd, out uint ownerPid);
-            Native.GetWindowThreadProcessId(launched, out uint popupPid);
+            Native.GetWindowThreadProcessId(popup, out uint popupPid);
             // A popup is reported only if it is a visible, enabled, uncloaked, non-minimized
             // top-level window of the same process, owned directly by hwnd. Otherwise it counts as
             // none.
-            if (launched == hwnd || ownerPid == 0 || popupPid != ownerPid || Native.GetWindow(launched, Native.GwOwner) != hwnd ||
-                Native.GetAncestor(launched, Native.GaRoot) != launched || !Native.IsWindow(launched) || !Native.IsWindowVisible(launched) ||
-                Native.IsIconic(launched) || Native.WindowCloaked(launched) != 0 || !Native.IsWindowEnabled(launched)) launched = 0;
+            if (popup == hwnd || ownerPid == 0 || popupPid != ownerPid || Native.GetWindow(popup, Native.GwOwner) != hwnd ||
+                Native.GetAncestor(popup, Native.GaRoot) != popup || !Native.IsWindow(popup) || !Native.IsWindowVisible(popup) ||
+                Native.IsIconic(popup) || Native.WindowCloaked(popup) != 0 || !Native.IsWindowEnabled(popup)) popup = 0;
         }
         nint owner = Native.GetWindow(hwnd, Native.GwOwner); nint root = Native.GetAncestor(hwnd, Native.GaRoot);
-        return new(enabled, owner.ToInt64(), root.ToInt64(), launched.ToInt64());
+        return new(enabled, owner.ToInt64(), root.ToInt64(), popup.ToInt64());
     }
 
     internal static string Hash(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
@@ -496,7 +496,7 @@ internal static class Program
                 if (expected is not null && (!Regex.IsMatch(expected, "^[a-f0-9]{64}$") || Hash(current!) != expected))
                     throw new GuardFault("file_changed");
                 // Publish rollback state only after the optimistic precondition has passed.
-                using var sealed_rollback = current is null ? null : Recovery.Preserve(rollback, path, handle, current, bytes);
+                using var preserved = current is null ? null : Recovery.Preserve(rollback, path, handle, current, bytes);
                 Recovery.Permit(rollback);
                 stream.Position = 0;
                 // Truncation is needed only when overwriting. A newly created file is already

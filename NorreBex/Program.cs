@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SIPSorcery.Net;
-using NorreBex;
 using Timer = System.Threading.Timer;
 
 namespace NorreBex;
@@ -279,11 +278,11 @@ internal sealed class WorkspaceSyncClient : IDisposable
         // deeper files beyond that are left out of the scan; complete is then false, as it is
         // when a directory cannot be listed.
         complete = true;
-        var stack = new Queue<DirectoryInfo>();
-        stack.Enqueue(new DirectoryInfo(_mirrorRoot));
-        while (stack.Count > 0 && map.Count < MaxSyncFiles)
+        var pending = new Queue<DirectoryInfo>();
+        pending.Enqueue(new DirectoryInfo(_mirrorRoot));
+        while (pending.Count > 0 && map.Count < MaxSyncFiles)
         {
-            var d = stack.Dequeue();
+            var d = pending.Dequeue();
             IEnumerable<FileSystemInfo> entries;
             try { entries = d.EnumerateFileSystemInfos(); } catch { complete = false; continue; }
             foreach (var entry in entries)
@@ -293,7 +292,7 @@ internal sealed class WorkspaceSyncClient : IDisposable
                 if ((entry.Attributes & FileAttributes.ReparsePoint) != 0) continue;
                 if (entry is DirectoryInfo sub)
                 {
-                    if (!ShouldSkipDir(sub.Name)) stack.Enqueue(sub);
+                    if (!ShouldSkipDir(sub.Name)) pending.Enqueue(sub);
                     continue;
                 }
                 if (entry is not FileInfo f) continue;
@@ -321,10 +320,10 @@ internal sealed class WorkspaceSyncClient : IDisposable
                 else
                 {
                     // A file that cannot be read now is left out of this scan.
-                    string? shaV;
-                    try { shaV = f.Length <= 8 * 1024 * 1024 ? Sha256File(f.FullName) : null; } catch { continue; }
-                    var linesV = f.Length <= 512 * 1024 ? CountLinesSafe(f.FullName) : 0;
-                    map[rel] = new FileStamp { Sha256 = shaV, Bytes = f.Length, ModifiedAt = lw, LineCount = linesV };
+                    string? sha;
+                    try { sha = f.Length <= 8 * 1024 * 1024 ? Sha256File(f.FullName) : null; } catch { continue; }
+                    var lines = f.Length <= 512 * 1024 ? CountLinesSafe(f.FullName) : 0;
+                    map[rel] = new FileStamp { Sha256 = sha, Bytes = f.Length, ModifiedAt = lw, LineCount = lines };
                 }
                 if (map.Count >= MaxSyncFiles) { complete = false; break; }
             }

@@ -297,8 +297,8 @@ internal sealed class WorkspaceFileServer : IDisposable
 
         // The returned relative path is rebuilt from the cleaned segments, e.g. "./a//b/" becomes
         // "a/b", and an empty path becomes ".".
-        var relisted = segments.Length == 0 ? "." : string.Join('/', segments);
-        return (cur, relisted);
+        var normalized = segments.Length == 0 ? "." : string.Join('/', segments);
+        return (cur, normalized);
     }
 
     private static string Sha256Hex(byte[] bytes)

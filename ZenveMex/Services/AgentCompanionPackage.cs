@@ -314,14 +314,14 @@ public static class AgentCompanionPackage
             };
             if (AgentCompanionLauncher.IsReady(live)) return live;
         }
-        var freedom = config with
+        var known = config with
         {
             AgentCompanionConfigSha256 = PreviousConfiguration,
             AgentCompanionPackageUrl = "",
             AgentCompanionPackageSha256 = "",
             AgentCompanionRunningOnly = true
         };
-        var freedomA = freedom with
+        var enrolled = known with
         {
             AgentCompanionSha256 = PreviousEnrollment
         };
@@ -351,8 +351,8 @@ public static class AgentCompanionPackage
                         "98e1030ff32c853310217f4af7b757d0850df01d38f2f13d6de056d2c6c864f8"),
                         ("pair-confirmation.mjs",
                         "c4bbd0f0f23ffe332f6930cef4c36a63576f77c930cc52a153580fecfb95ff48")]) &&
-                    AgentCompanionLauncher.IsReady(freedomA))
-                    return freedomA;
+                    AgentCompanionLauncher.IsReady(enrolled))
+                    return enrolled;
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
@@ -366,9 +366,9 @@ public static class AgentCompanionPackage
                     "c3d7dad3192aec49f5bb6b77e2c48b1a15bfc84494b99c915d8ef292c4b11cab"),
                 ("backend.mjs",
                     "9e9b7fd95c6663aacfd35ba2cd103e4d4f01fbdba445ad31d4d683398d12864f")]) &&
-            AgentCompanionLauncher.IsReady(freedomA))
-            return freedomA;
-        var previous = freedom with
+            AgentCompanionLauncher.IsReady(enrolled))
+            return enrolled;
+        var previous = known with
         {
             AgentCompanionSha256 =
                 PreviousExecutable

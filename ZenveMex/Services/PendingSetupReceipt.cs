@@ -98,15 +98,15 @@ internal static class PendingSetupReceipt
             var encrypted = Convert.FromBase64String(Encoding.ASCII.GetString(content));
             decrypted = ProtectedData.Unprotect(encrypted, null, DataProtectionScope.CurrentUser);
             using var document = JsonDocument.Parse(decrypted);
-            var root2 = document.RootElement;
-            if (!(Shape(root2, "version", "installationId", "grant")
-                && root2.GetProperty("version").GetInt32() == 1))
+            var receipt = document.RootElement;
+            if (!(Shape(receipt, "version", "installationId", "grant")
+                && receipt.GetProperty("version").GetInt32() == 1))
             {
                 return null;
             }
 
-            var installation = root2.GetProperty("installationId").GetString();
-            var grant = root2.GetProperty("grant");
+            var installation = receipt.GetProperty("installationId").GetString();
+            var grant = receipt.GetProperty("grant");
             if (grant.ValueKind != JsonValueKind.Object
                 || !grant.TryGetProperty("owner", out var grantOwner)
                 || grantOwner.ValueKind != JsonValueKind.Object
