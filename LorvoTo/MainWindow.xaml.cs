@@ -267,7 +267,7 @@ public partial class MainWindow : Window
 	{
 		if (!startBackend || quitting || Dispatcher.HasShutdownStarted)
 			return;
-		Dispatcher.BeginInvoke((Action)(() =>
+		Dispatcher.BeginInvoke(() =>
 		{
 			if (quitting)
 				return;
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
 				exhaustedRetryTimer.Stop();
 				backendRecovery.RetryIfExhausted();
 			}
-		}));
+		});
 	}
 
 	/// <summary>
