@@ -458,6 +458,7 @@ internal sealed class WorkspaceFileServer : IDisposable
         // it is the source itself under another letter case.
         var caseOnly = !string.Equals(fromFull, toFull, StringComparison.Ordinal) &&
             string.Equals(fromFull, toFull, StringComparison.OrdinalIgnoreCase) &&
+            Directory.Exists(Path.GetDirectoryName(toFull)) &&
             !Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(toFull)!).Contains(toFull, StringComparer.Ordinal);
         if (!caseOnly && (File.Exists(toFull) || Directory.Exists(toFull)))
             throw new FileOpException("conflict", "Destination already exists.");

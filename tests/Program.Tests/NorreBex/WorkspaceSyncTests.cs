@@ -285,6 +285,17 @@ public class WorkspaceFileServerTests : IDisposable
 	}
 
 	[Fact]
+	public void A_rename_into_a_folder_not_yet_made_creates_it()
+	{
+		Directory.CreateDirectory(Path.Combine(_root, "docs"));
+		File.WriteAllText(Path.Combine(_root, "docs", "a.txt"), "a");
+		using var server = new WorkspaceFileServer(_root, false, true, "work");
+		Assert.Null(ErrorOf(server, new { id = "1", action = "rename", path = "docs/a.txt", toPath = "Docs/a.txt" }));
+		Assert.Equal("a", File.ReadAllText(Path.Combine(_root, "Docs", "a.txt")));
+		Assert.False(File.Exists(Path.Combine(_root, "docs", "a.txt")));
+	}
+
+	[Fact]
 	public void Uploads_and_writes_check_their_hashes()
 	{
 		File.WriteAllText(Path.Combine(_root, "a.txt"), "original");
